@@ -4,10 +4,11 @@ using Extensibility;
 using EnvDTE;
 using EnvDTE80;
 using System.IO;
+using Microsoft.VisualStudio.CommandBars;
 
 using ICSharpCode;
 using ICSharpCode.SharpZipLib.Zip;
-using ICSharpCode.SharpZipLib.Checksums;
+using ICSharpCode.SharpZipLib.Checksum;
 
 namespace SolutionZipper
 {
@@ -21,6 +22,39 @@ namespace SolutionZipper
 		/// <summary>Implements the constructor for the Add-in object. Place your initialization code within this method.</summary>
 		public Connect()
 		{
+		}
+
+		/// <summary>Implements the OnConnection method of the IDTExtensibility2 interface. Receives notification that the Add-in is being loaded.</summary>
+		/// <param term='application'>Root object of the host application.</param>
+		/// <param term='connectMode'>Describes how the Add-in is being loaded.</param>
+		/// <param term='addInInst'>Object representing this Add-in.</param>
+		/// <param term='custom'>Array of parameters that are host application specific.</param>
+		/// <seealso class='IDTExtensibility2' />
+		public void OnConnection(object application, ext_ConnectMode connectMode, object addInInst, ref Array custom)
+		{
+			_applicationObject = (DTE2)application;
+			_addInInstance = (AddIn)addInInst;
+			if(connectMode == ext_ConnectMode.ext_cm_UISetup)
+			{
+				object[] contextGUIDS = new object[] { };
+				Commands2 commands = (Commands2)_applicationObject.Commands;
+				// find the Tools menu on the MenuBar command bar
+				CommandBar menuBarCommandBar = ((CommandBars)_applicationObject.CommandBars)["MenuBar"];
+				CommandBarPopup toolsPopup = (CommandBarPopup)menuBarCommandBar.Controls["Tools"];
+				try
+				{
+					// add the command and place its button on the Tools menu
+					Command command = commands.AddNamedCommand2(_addInInstance, "SolutionZipper", "SolutionZipper",
+					                                            "Zip up the solution", true, 59, ref contextGUIDS,
+					                                            (int)vsCommandStatus.vsCommandStatusSupported+(int)vsCommandStatus.vsCommandStatusEnabled,
+					                                            (int)vsCommandStyle.vsCommandStylePictAndText, vsCommandControlType.vsCommandControlTypeButton);
+					command.AddControl(toolsPopup.CommandBar, 1);
+				}
+				catch(System.ArgumentException)
+				{
+					// the command already exists: nothing to recreate
+				}
+			}
 		}
 
 		/// <summary>Implements the OnDisconnection method of the IDTExtensibility2 interface. Receives notification that the Add-in is being unloaded.</summary>
