@@ -130,10 +130,10 @@ namespace SolutionZipper.Tests
 		{
 			Run(Solution(new string[] { "..\\Ext\\Ext.csproj" }, "Ext/Ext.csproj", "Ext/Src/Code.cs"));
 
-			string[] entries = Zips().Values.Single();
+			KeyValuePair<string, string[]> entries = Assert.Single(Zips());
 			Assert.Equal(new string[] { "Sol/Sol.sln", "Sol/szExternalProjects/Ext/Ext.csproj", "Sol/szExternalProjects/Ext/Src/Code.cs",
-			                            "Sol/szExternalProjects/ExternalProjectsMap.txt" }, entries);
-			using (ZipFile zip = new ZipFile(Zips().Keys.Single()))
+			                            "Sol/szExternalProjects/ExternalProjectsMap.txt" }, entries.Value);
+			using (ZipFile zip = new ZipFile(entries.Key))
 			using (StreamReader map = new StreamReader(zip.GetInputStream(zip.GetEntry("Sol/szExternalProjects/ExternalProjectsMap.txt")))) {
 				Assert.Matches("Ext\\\\Ext.csproj +: " + Regex.Escape(Path.Combine(_dir, "Ext")), map.ReadToEnd());
 			}
