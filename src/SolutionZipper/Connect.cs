@@ -188,7 +188,7 @@ namespace SolutionZipper
 						}
 						// is this in an external directory?
 						if (!String.IsNullOrEmpty(prj.FileName) && Path.IsPathRooted(prj.FileName) &&
-						    prj.FileName.IndexOf(solution_path) == -1) {
+						    prj.FileName.IndexOf(solution_path + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) == -1) {
 							if (tmp_dir == null) {
 								// Create tmp dir in current solution dir
 								tmp_dir = Path.Combine(solution_path, "szExternalProjects");
@@ -241,7 +241,17 @@ namespace SolutionZipper
 					                                tstamp.Hour, tstamp.Minute, tstamp.Second);
 					string zip_path = Path.Combine(Path.GetDirectoryName(solution_path), zip_file);
 					ZipDirectoryHierarchy zipper = new ZipDirectoryHierarchy();
-					zipper.ZipIt(solution_path, zip_path);
+					try {
+						zipper.ZipIt(solution_path, zip_path);
+					} catch (Exception e) {
+						MessageBox.Show(string.Format("An Error has occurred:\n{0}\n\nZip file not created.", e.Message),
+						                "SolutionZipper", MessageBoxButtons.OK, MessageBoxIcon.Error);
+						// clean up
+						File.Delete(zip_path);
+						DeleteDirContents(tmp_dir);
+						bar.Clear();
+						return;
+					}
 					// Clean up
 					if (tmp_dir != null) {
 						bar.Text = "SolutionZipper: Project clean-up...";
@@ -347,16 +357,20 @@ namespace SolutionZipper
 				}
 
 				FileStream fs = File.OpenRead(file);
-                Byte[] buffer = new Byte[fs.Length];
-                fs.Read(buffer, 0, buffer.Length);
+                Byte[] buffer;
+                try {
+                	buffer = new Byte[fs.Length];
+                	fs.Read(buffer, 0, buffer.Length);
+                } finally {
+                	fs.Close();
+                }
                 string relative_path = file.Substring(basedir.Length+1);
 
                 ZipEntry entry = new ZipEntry(relative_path);
                 entry.DateTime = DateTime.Now;
-                entry.Size = fs.Length;
+                entry.Size = buffer.Length;
                 FileCount++;
                 ByteCount += entry.Size;
-                fs.Close();
                 crc.Reset();
                 crc.Update(buffer);
                 entry.Crc = crc.Value;
@@ -391,13 +405,19 @@ namespace SolutionZipper
 			{
 				Crc32 crc = new Crc32();
 				ZipOutputStream s = new ZipOutputStream(File.Create(zipname));
-				s.SetLevel(6);
+				try
+				{
+					s.SetLevel(6);
 
-				string basedir = Path.GetDirectoryName(dirpath);
-				ZipDirectory( s, crc, basedir, dirpath );
+					string basedir = Path.GetDirectoryName(dirpath);
+					ZipDirectory( s, crc, basedir, dirpath );
 
-				s.Finish();
-				s.Close();
+					s.Finish();
+				}
+				finally
+				{
+					s.Close();
+				}
 	        }
 
 	        public string StatusString {

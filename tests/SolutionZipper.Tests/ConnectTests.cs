@@ -128,25 +128,34 @@ namespace SolutionZipper.Tests
 		[Fact]
 		public void ExecZipsCopiesOfExternalProjects()
 		{
-			Run(Solution(new string[] { "..\\Ext\\Ext.csproj" }, "Ext/Ext.csproj", "Ext/Src/Code.cs"));
+			// a sibling folder whose name begins with the solution folder's is outside it too
+			Run(Solution(new string[] { "..\\SolLib\\Lib.csproj" }, "SolLib/Lib.csproj", "SolLib/Src/Code.cs"));
 
 			KeyValuePair<string, string[]> entries = Assert.Single(Zips());
-			Assert.Equal(new string[] { "Sol/Sol.sln", "Sol/szExternalProjects/Ext/Ext.csproj", "Sol/szExternalProjects/Ext/Src/Code.cs",
-			                            "Sol/szExternalProjects/ExternalProjectsMap.txt" }, entries.Value);
+			Assert.Equal(new string[] { "Sol/Sol.sln", "Sol/szExternalProjects/ExternalProjectsMap.txt", "Sol/szExternalProjects/SolLib/Lib.csproj",
+			                            "Sol/szExternalProjects/SolLib/Src/Code.cs" }, entries.Value);
 			using (ZipFile zip = new ZipFile(entries.Key))
 			using (StreamReader map = new StreamReader(zip.GetInputStream(zip.GetEntry("Sol/szExternalProjects/ExternalProjectsMap.txt")))) {
-				Assert.Matches("Ext\\\\Ext.csproj +: " + Regex.Escape(Path.Combine(_dir, "Ext")), map.ReadToEnd());
+				Assert.Matches("SolLib\\\\Lib.csproj +: " + Regex.Escape(Path.Combine(_dir, "SolLib")), map.ReadToEnd());
 			}
 			Assert.False(Directory.Exists(Path.Combine(_dir, "Sol", "szExternalProjects")));
 		}
 
 		[Fact]
-		public void ExecWritesNoZipWhenExternalProjectCannotBeCopied()
+		public void ExecWritesNoZipWhenExternalProjectCannotBeCopiedOrFileRead()
 		{
 			Run(Solution(new string[] { "..\\Missing\\Missing.csproj" }));
 
 			Assert.Empty(Zips());
 			Assert.StartsWith("Failed to copy:", Assert.Single(_boxes));
+			Assert.False(Directory.Exists(Path.Combine(_dir, "Sol", "szExternalProjects")));
+
+			string sln = Solution(new string[] { "..\\Ext\\Ext.csproj" }, "Ext/Ext.csproj", "Sol/Locked.txt");
+			using (new FileStream(Path.Combine(_dir, "Sol", "Locked.txt"), FileMode.Open, FileAccess.Read, FileShare.None)) {
+				Assert.EndsWith("StatusBar cleared" + Environment.NewLine, Run(sln));
+			}
+			Assert.Empty(Zips());
+			Assert.StartsWith("An Error has occurred:", _boxes[1]);
 			Assert.False(Directory.Exists(Path.Combine(_dir, "Sol", "szExternalProjects")));
 		}
 	}
