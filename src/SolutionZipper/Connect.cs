@@ -357,9 +357,8 @@ namespace SolutionZipper
 				}
 
 				FileStream fs = File.OpenRead(file);
-                Byte[] buffer;
+                Byte[] buffer = new Byte[fs.Length];
                 try {
-                	buffer = new Byte[fs.Length];
                 	fs.Read(buffer, 0, buffer.Length);
                 } finally {
                 	fs.Close();
@@ -405,11 +404,11 @@ namespace SolutionZipper
 			{
 				Crc32 crc = new Crc32();
 				ZipOutputStream s = new ZipOutputStream(File.Create(zipname));
+				s.SetLevel(6);
+
+				string basedir = Path.GetDirectoryName(dirpath);
 				try
 				{
-					s.SetLevel(6);
-
-					string basedir = Path.GetDirectoryName(dirpath);
 					ZipDirectory( s, crc, basedir, dirpath );
 
 					s.Finish();
