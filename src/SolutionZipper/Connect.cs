@@ -98,11 +98,11 @@ namespace SolutionZipper
 			{
 				if(commandName == "SolutionZipper.Connect.SolutionZipper")
 				{
-					status = (vsCommandStatus)vsCommandStatus.vsCommandStatusSupported|vsCommandStatus.vsCommandStatusEnabled;
+					status = vsCommandStatus.vsCommandStatusSupported|vsCommandStatus.vsCommandStatusEnabled;
 					EnvDTE.Solution soln = _applicationObject.Solution;
 					if (String.IsNullOrEmpty(soln.FullName))
 					{
-						status = (vsCommandStatus)vsCommandStatus.vsCommandStatusSupported;
+						status = vsCommandStatus.vsCommandStatusSupported;
 					}
 				}
 			}
