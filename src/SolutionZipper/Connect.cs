@@ -6,7 +6,6 @@ using EnvDTE80;
 using System.IO;
 using Microsoft.VisualStudio.CommandBars;
 
-using ICSharpCode;
 using ICSharpCode.SharpZipLib.Zip;
 using ICSharpCode.SharpZipLib.Checksum;
 
